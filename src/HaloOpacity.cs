@@ -161,7 +161,7 @@ namespace HaloOpacity
                 // stored on the window.
                 uint pid; return Native.IsWindow(Window) &&
                     Native.GetWindowThreadProcessId(Window, out pid) == Thread && pid == Pid &&
-                    Native.ProcessStarted(pid) == Started &&
+                    Math.Abs(Native.ProcessStarted(pid) - Started) < TimeSpan.TicksPerSecond &&
                     Native.GetProp(Window, Native.OwnerProperty) == new IntPtr(Token);
             }
             catch { return false; }

@@ -29,7 +29,7 @@ internal static int Run() {
    Native.Style(h, Native.Style(h) ^ 0x80); s.Restore(); s.Restore();
    Assert((Native.Style(h) & 0x80000) == 0, "Remove only added layered bit");
    Assert((Native.Style(h) & 0x80) == ((original ^ 0x80) & 0x80), "Preserve unrelated changes");
-   Assert(Native.GetProp(h, "VelviTo.Opacity.Companion.v1") == IntPtr.Zero, "Remove owner marker");
+   Assert(Native.GetProp(h, Native.OwnerProperty) == IntPtr.Zero, "Remove owner marker");
    // The window starts layered with its own key and alpha, so restore must put back exactly 170,
    // 0xABCDEF and flags 3.
    Native.Style(h, original | 0x80000); Native.Check(Native.SetLayeredWindowAttributes(h, 0xABCDEF, 170, 2|1)); s = Snapshot.Capture(h); s.Apply(30); s.Restore();
@@ -42,9 +42,9 @@ internal static int Run() {
    using (Recovery rec = new Recovery()) { s = Snapshot.Capture(h); rec.Arm(s); s.Apply(40); }
    // Polls for up to about 2.5 seconds (50 tries of 50 ms) while pumping messages, until the
    // marker property disappears.
-   for (int i = 0; i < 50 && Native.GetProp(h, "VelviTo.Opacity.Companion.v1") != IntPtr.Zero; i++) { Application.DoEvents(); System.Threading.Thread.Sleep(50); }
+   for (int i = 0; i < 50 && Native.GetProp(h, Native.OwnerProperty) != IntPtr.Zero; i++) { Application.DoEvents(); System.Threading.Thread.Sleep(50); }
    Assert((Native.Style(h) & 0x80000) == 0, "Watchdog restores abandoned target");
-   Assert(Native.GetProp(h, "VelviTo.Opacity.Companion.v1") == IntPtr.Zero, "Watchdog removes marker");
+   Assert(Native.GetProp(h, Native.OwnerProperty) == IntPtr.Zero, "Watchdog removes marker");
    // A snapshot of a destroyed window must report a different window, and restoring it must not
    // throw.
    s = Snapshot.Capture(h); target.Dispose(); Assert(!s.SameWindow(), "Closed target invalidation"); s.Restore();
