@@ -200,12 +200,12 @@ int IsWindowVisible(intptr_t handle)
 
 uint32_t GetWindowThreadProcessId(intptr_t handle, uint32_t *process)
 {
-    Window window; XResClientIdSpec spec; XResClientIdValue *ids = NULL; long count = 0, i; pid_t pid = 0;
+    Window window; XResClientIdSpec spec; XResClientIdValue *ids = NULL; long count = 0, i; pid_t pid = 0, found;
     begin();
     window = top(handle);
     spec.client = window; spec.mask = XRES_CLIENT_ID_PID_MASK;
     if (window && XResQueryClientIds(display, 1, &spec, &count, &ids) == Success)
-        for (i = 0; i < count; i++) if (XResGetClientPid(&ids[i]) > 0) pid = XResGetClientPid(&ids[i]);
+        for (i = 0; i < count; i++) if ((found = XResGetClientPid(&ids[i])) > 0) pid = found;
     if (ids) XResClientIdsDestroy(count, ids);
     if (!end(window != None)) pid = 0;
     /* X has no threads: the thread id is the process id. */
@@ -215,9 +215,10 @@ uint32_t GetWindowThreadProcessId(intptr_t handle, uint32_t *process)
 
 int GetWindowTextW(intptr_t handle, uint16_t *text, int length)
 {
-    Window window; Atom type; int format, n = 0; unsigned long items, after, i; unsigned char *data = NULL;
+    Window window; Atom type, utf8; int format, n = 0; unsigned long items, after, i; unsigned char *data = NULL;
     begin();
     window = top(handle);
+    utf8 = atom("UTF8_STRING");
     if (window && XGetWindowProperty(display, window, XA_WM_NAME, 0, 1024, False, AnyPropertyType,
         &type, &format, &items, &after, &data) == Success && data && format == 8)
     {
@@ -225,8 +226,8 @@ int GetWindowTextW(intptr_t handle, uint16_t *text, int length)
         {
             unsigned int c = data[i];
             /* UTF8_STRING titles are decoded (two- and three-byte forms); STRING is Latin-1. */
-            if (type == atom("UTF8_STRING") && c >= 0xE0 && i + 2 < items) { c = (c & 0x0F) << 12 | (data[i + 1] & 0x3F) << 6 | (data[i + 2] & 0x3F); i += 2; }
-            else if (type == atom("UTF8_STRING") && c >= 0xC0 && i + 1 < items) { c = (c & 0x1F) << 6 | (data[i + 1] & 0x3F); i++; }
+            if (type == utf8 && c >= 0xE0 && i + 2 < items) { c = (c & 0x0F) << 12 | (data[i + 1] & 0x3F) << 6 | (data[i + 2] & 0x3F); i += 2; }
+            else if (type == utf8 && c >= 0xC0 && i + 1 < items) { c = (c & 0x1F) << 6 | (data[i + 1] & 0x3F); i++; }
             text[n++] = (uint16_t)c;
         }
     }
