@@ -137,7 +137,7 @@ int SetWindowLongW(intptr_t window, int index, int value) { return (int)set_ex_s
 
 int SetLayeredWindowAttributes(intptr_t handle, uint32_t key, uint8_t alpha, uint32_t flags)
 {
-    Window window; long values[3] = { key, alpha, flags }; unsigned long opacity = alpha * (0xFFFFFFFFul / 255);
+    Window window; long values[3] = { key, alpha, flags }; long opacity = alpha * (0xFFFFFFFFul / 255);
     int layered;
     begin();
     window = top(handle);
@@ -145,7 +145,7 @@ int SetLayeredWindowAttributes(intptr_t handle, uint32_t key, uint8_t alpha, uin
     if (layered)
     {
         write_longs(window, "_WIN32_LAYERED", values, 3);
-        if (flags & 2) XChangeProperty(display, window, atom("_NET_WM_WINDOW_OPACITY"), XA_CARDINAL, 32, PropModeReplace, (unsigned char *)&opacity, 1);
+        if (flags & 2) write_longs(window, "_NET_WM_WINDOW_OPACITY", &opacity, 1);
         else XDeleteProperty(display, window, atom("_NET_WM_WINDOW_OPACITY"));
     }
     return end(layered);
