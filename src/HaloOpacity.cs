@@ -298,11 +298,11 @@ namespace HaloOpacity
             Controls.AddRange(new Control[] { browser,websiteHint,hint,select,value,slider,restore });
             select.Click+=delegate { BeginSelection(); }; restore.Click+=delegate { Close(); }; slider.ValueChanged+=delegate { ChangeOpacity(); };
             timer=new System.Windows.Forms.Timer { Interval=1000 }; timer.Tick+=delegate { SelectionTick(); };
-            var amHandle = new System.Windows.Forms.Timer { Interval=250 }; int detectionTicks = 0;
+            var poll = new System.Windows.Forms.Timer { Interval=250 }; int detectionTicks = 0;
             // Ticks every 250 ms: detection runs on every fourth tick, about once a second, and a
             // signal from a second launch brings this window to the front.
-            amHandle.Tick += delegate { if (++detectionTicks % 4 == 0) AutoDetect(); if (!activate.WaitOne(0)) return; ShowInTaskbar = true; Native.ShowWindow(Handle, 9); Show(); Activate(); Native.SetForegroundWindow(Handle); };
-            amHandle.Start(); Shown += delegate { AutoDetect(); }; FormClosed += delegate { amHandle.Dispose(); };
+            poll.Tick += delegate { if (++detectionTicks % 4 == 0) AutoDetect(); if (!activate.WaitOne(0)) return; ShowInTaskbar = true; Native.ShowWindow(Handle, 9); Show(); Activate(); Native.SetForegroundWindow(Handle); };
+            poll.Start(); Shown += delegate { AutoDetect(); }; FormClosed += delegate { poll.Dispose(); };
             // If restoring fails, closing is cancelled so the tool stays open rather than exiting
             // with the window still changed.
             FormClosing+=delegate(object sender,FormClosingEventArgs e) { timer.Stop(); if (!TryRestore()) e.Cancel=true; };
